@@ -10,6 +10,7 @@ using Microsoft.Win32;
 using MultiBase.Database;
 using MultiBase.Database.DSqlServer;
 using MultiBase.Common;
+using MultiBase.Service;
 
 
 namespace MultiDataInstall

@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows.Forms;
 using MultiBase.Common;
 using MultiBase.Database;
+using MultiBase.Database.DSqlServer;
 using MultiBase.Service;
 using DataDefComponentDll;
 using System.ComponentModel;
