@@ -439,14 +439,20 @@ namespace MultiDataInstall
             this.Text = "[1005] Multi Data Installer";
             btnConnect.Enabled = false;
 			cbxDatabase.Enabled = false;
+            // Mono creates a hidden control's handle on the thread that first shows it and then
+            // marshals the control's calls to that thread; create these on the UI thread.
+            IntPtr handle = mStatusText.Handle;
+            handle = mProgressBar.Handle;
             try
             {
                 // Get list of servers
                 mServerList = mDatabaseMgr.FillServerList();
+                // Read before binding the list: binding selects the first server and saves it.
+                string lastServerName = (string) mRegistryKey.GetValue("ServerName");
                 cbxServer.DataSource = mServerList;
-                // GetValue returns null when no ServerName has been saved yet. Connect is enabled
-                // only if the resulting text is non-empty.
-                mServerName = (string) mRegistryKey.GetValue("ServerName");
+                // GetValue returns null when no ServerName has been saved yet; the first server
+                // listed stays then. Connect is enabled only if the resulting text is non-empty.
+                mServerName = lastServerName ?? mServerName;
                 cbxServer.Text = mServerName;
                 btnConnect.Enabled = (cbxServer.Text.Length > 0);
  				//
