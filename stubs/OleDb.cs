@@ -202,9 +202,11 @@ namespace System.Data.OleDb
                 sql = Regex.Replace(sql, @"^CREATE\s+OR\s+ALTER\s+VIEW\s+(\S+)",
                     "DROP VIEW IF EXISTS $1; CREATE VIEW $1", RegexOptions.IgnoreCase);
                 // LINK...TABLE reads TABLE from the file behind the linked server.
-                foreach (Match link in Regex.Matches(sql, @"\b(\w+)\.\.\.(\w+)"))
+                sql = Regex.Replace(sql, @"\b(\w+)\.\.\.(\w+)", link =>
+                {
                     Attach(db, master, link.Groups[1].Value);
-                sql = Regex.Replace(sql, @"\b(\w+)\.\.\.(\w+)", "$1.$2");
+                    return link.Groups[1].Value + "." + link.Groups[2].Value;
+                });
                 return Query(db, sql, mParameters.mValues, out mRecordsAffected);
             }
         }
