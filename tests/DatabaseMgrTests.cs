@@ -108,8 +108,8 @@ public class DatabaseMgrTests : StandInTest
             foreach (string table in expected)
                 Assert.Equal(table, table.Split(' ')[0] + " " + Sql(target, "select count(*) from " + table.Split(' ')[0]));
             Assert.Equal(1L, Sql(target, "select count(*) from CHIN_Vehicle where CHASSISNO = 'C2'"));
-            Assert.Equal(4L, Sql(target, "select count(*) from sqlite_master where name in ('IX_Multi_Parts_Maingroup', " +
-                "'IX_SACS_SECTION_ROWS_TEXT', 'IX_STAM_MP_DESCRIPTION_MULTI1', 'IX_CHIN_Vehicle')"));
+            Assert.Equal(5L, Sql(target, "select count(*) from sqlite_master where name in ('IX_Multi_Parts_Maingroup', " +
+                "'IX_SACS_SECTION_ROWS_TEXT', 'IX_STAM_MP_DESCRIPTION_MULTI1', 'IX_CHIN_Vehicle', 'IX_CHIN_Vehicle_Code_Text')"));
         }
         Assert.Null(Sql(target, "select name from sqlite_master where name = 'Unrelated'"));
 

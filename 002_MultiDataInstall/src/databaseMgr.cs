@@ -654,11 +654,11 @@ namespace MultiDataInstall
                             cmd.ExecuteNonQuery();
                         }
 
-                        // Indexes go on only after the last vehicle database has loaded, so the
-                        // shared table isn't indexed several times over and inserts stay unindexed
-                        // until then. Every other database type builds its indexes right after its
-                        // own rows are loaded.
-                        if (db.mDbType != MultiDb.DbType.Vehicle || (db.mDbType == MultiDb.DbType.Vehicle && IsLastVehicleDb()))
+                        // The shared CHIN_Vehicle table gets its indexes only after the last
+                        // vehicle database has loaded, so it isn't indexed several times over and
+                        // inserts stay unindexed until then. Every other table, including one that
+                        // only one vehicle database holds, gets its indexes right after its rows.
+                        if (db.mDbType != MultiDb.DbType.Vehicle || (db.mDbType == MultiDb.DbType.Vehicle && (table.mName != "CHIN_Vehicle" || IsLastVehicleDb())))
                         {
                             // Create index
                             if (table.mIndexDefArr != null)
