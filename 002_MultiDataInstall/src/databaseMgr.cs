@@ -658,7 +658,7 @@ namespace MultiDataInstall
                         // vehicle database has loaded, so it isn't indexed several times over and
                         // inserts stay unindexed until then. Every other table, including one that
                         // only one vehicle database holds, gets its indexes right after its rows.
-                        if (db.mDbType != MultiDb.DbType.Vehicle || (db.mDbType == MultiDb.DbType.Vehicle && (table.mName != "CHIN_Vehicle" || IsLastVehicleDb())))
+                        if (db.mDbType != MultiDb.DbType.Vehicle || table.mName != "CHIN_Vehicle" || IsLastVehicleDb())
                         {
                             // Create index
                             if (table.mIndexDefArr != null)
