@@ -17,7 +17,8 @@ public class DataDefComponentTests
     <dbIndex>IDX1</dbIndex>
     <dbIndex>IDX2</dbIndex>
     <sqlCommand apps='A' command='views'>NOT A VIEW</sqlCommand>
-    <sqlCommand apps='A' order='3'>THIRD</sqlCommand>
+    <sqlCommand apps='A' order='5'>FIFTH</sqlCommand>
+    <sqlCommand apps='B' order='3'>B ONLY</sqlCommand>
     <sqlCommand apps='A' order='1'>FIRST</sqlCommand>
     <sqlCommand apps='A' order='2' command='view'>VIEW</sqlCommand>
     <infoText apps='A'>INFO</infoText>
@@ -42,8 +43,8 @@ public class DataDefComponentTests
     [Fact]
     public void SqlCommands_SlotByOneBasedOrder_ViewsOnlyCommandView()
     {
-        // The unordered first command fills slot 0, then order='1' overwrites it.
-        Assert.Equal(new[] { "FIRST", "VIEW", "THIRD", null }, mDdc.getSqlCommands("A", "T1"));
+        // The unordered command takes the first slot that no order attribute claims.
+        Assert.Equal(new[] { "FIRST", "VIEW", "B ONLY", "NOT A VIEW", "FIFTH" }, mDdc.getSqlCommands("A", "T1"));
         Assert.Equal(mDdc.getSqlCommands("A", "T1"), mDdc.getSqlCommandsComp("A", "T1"));
         Assert.Equal(new[] { "VIEW" }, mDdc.getViewDefs("A", "T1"));
     }
@@ -73,7 +74,8 @@ public class DataDefComponentTests
     [Fact]
     public void AllDefs_TableCommandsIndexesInfoColumns()
     {
-        Assert.Equal("CREATE T1FIRSTVIEWTHIRDIDX1IDX2INFOc1, c2", mDdc.getAllDefs("A", "T1"));
+        // The orders count the commands of every app; those of app B are left out.
+        Assert.Equal("CREATE T1FIRSTVIEWNOT A VIEWFIFTHIDX1IDX2INFOc1, c2", mDdc.getAllDefs("A", "T1"));
         Assert.Equal("No table definition.\r\nIDX3", mDdc.getAllDefs("A", "T2"));
         Assert.Equal("c1, c2", mDdc.getColumns("A", "T1"));
         Assert.Equal(string.Empty, mDdc.getColumns("B", "T1"));

@@ -81,7 +81,9 @@ public class DataDefComponent : IDataDefComponent {
 		xp = string.Format("dbObject[contains(@apps,'{0}') and @name='{1}']/sqlCommand[contains(@apps, '{0}')]",appID, tableName);
 		XmlNodeList nodes = root.SelectNodes(xp);
 		if( nodes.Count > 0 ) {
-			string[] drops = new string[nodes.Count];
+			// The order attribute numbers the commands of every app, so the array holds them all.
+			string allXp = string.Format("dbObject[contains(@apps,'{0}') and @name='{1}']/sqlCommand",appID, tableName);
+			string[] drops = new string[root.SelectNodes(allXp).Count];
 			int idx = 0;
 			// Place all the statements in the array.
 			foreach( XmlNode n in nodes ) {
@@ -92,13 +94,13 @@ public class DataDefComponent : IDataDefComponent {
 				if( attNode != null ) {
 					string order = attNode.Value;
 					// The order attribute is 1-based: order="1" lands in slot 0. A value of zero,
-					// a value above the node count, or a non-number throws here.
+					// a value above the command count of all apps, or a non-number throws here.
 					int pos = int.Parse(order);
 					drops[pos-1] = n.InnerText.Replace("\t","");
 				} else {
-					// Unordered commands fill slots from the front in document order, so they can
-					// overwrite an ordered one or be overwritten by it. Any slot left unfilled
-					// stays null and adds nothing when concatenated.
+					// Unordered commands fill, in document order, the slots that no order attribute
+					// claims. Any slot left unfilled stays null and adds nothing when concatenated.
+					while( root.SelectSingleNode(string.Format("{0}[@order={1}]", allXp, idx+1)) != null ) idx++;
 					drops[idx++] = n.InnerText.Replace("\t","");
 				}
 			}
@@ -299,6 +301,8 @@ public class DataDefComponent : IDataDefComponent {
 					// earlier entry and leaves a null slot.
 					cmds[pos-1] = node.InnerText.Replace("\t","");
 				} else {
+					// Unordered commands take the slots that no order attribute claims.
+					while( root.SelectSingleNode(string.Format("{0}[@order={1}]", xp, idx+1)) != null ) idx++;
 					cmds[idx++] = node.InnerText.Replace("\t","");
 				}
 			}
@@ -324,6 +328,8 @@ public class DataDefComponent : IDataDefComponent {
 					int pos = int.Parse(order);
 					cmds[pos-1] = node.InnerText.Replace("\t","");
 				} else {
+					// Unordered commands take the slots that no order attribute claims.
+					while( root.SelectSingleNode(string.Format("{0}[@order={1}]", xp, idx+1)) != null ) idx++;
 					cmds[idx++] = node.InnerText.Replace("\t","");
 				}
 			}
