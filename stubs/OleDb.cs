@@ -20,6 +20,10 @@ namespace System.Data.OleDb
         internal string mServerDir;
         internal string mDatabaseFile;
         internal bool mIsMaster;
+        internal bool mOpen;
+        // As in OLE DB, an open reader blocks every other command on its connection until it is
+        // closed.
+        internal OleDbDataReader mReader;
 
         public OleDbConnection(string connectionString)
         {
@@ -58,6 +62,13 @@ namespace System.Data.OleDb
                 throw new Exception(string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", database));
             mDatabaseFile = Path.Combine(mServerDir, (string)rows[0][0]);
             mIsMaster = (string)rows[0][0] == "master.db";
+            mOpen = true;
+        }
+
+        public void Close()
+        {
+            mReader = null;
+            mOpen = false;
         }
     }
 
@@ -79,10 +90,19 @@ namespace System.Data.OleDb
         // Filled before ExecuteReader returns, so no SQLite lock outlives the command.
         private List<object[]> mRows;
         private int mIndex = -1;
+        private OleDbConnection mConnection;
 
-        internal OleDbDataReader(List<object[]> rows)
+        internal OleDbDataReader(List<object[]> rows, OleDbConnection connection)
         {
             mRows = rows;
+            mConnection = connection;
+            connection.mReader = this;
+        }
+
+        public void Close()
+        {
+            if (mConnection.mReader == this)
+                mConnection.mReader = null;
         }
 
         public bool Read()
@@ -142,7 +162,7 @@ namespace System.Data.OleDb
 
         public OleDbDataReader ExecuteReader()
         {
-            return new OleDbDataReader(Execute());
+            return new OleDbDataReader(Execute(), mConnection);
         }
 
         internal static SqliteConnection OpenFile(string path)
@@ -184,6 +204,10 @@ namespace System.Data.OleDb
 
         private List<object[]> Execute()
         {
+            if (!mConnection.mOpen)
+                throw new InvalidOperationException("The connection's current state is closed.");
+            if (mConnection.mReader != null)
+                throw new InvalidOperationException("There is already an open DataReader associated with this Connection which must be closed first.");
             string sql = mCommandText.Trim();
             // master..x reaches the server's master database from any connection.
             string master = mConnection.mIsMaster ? "main" : "master";

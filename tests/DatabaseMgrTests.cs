@@ -117,6 +117,8 @@ public class DatabaseMgrTests : StandInTest
         mMgr.GetMultiProProp();
         Assert.True(mMgr.mIsMultiDdatabase);
         Assert.Equal("Version = 5.1\r\nMarket = EU\r\n", mMgr.mMultiProperties);
+        // The next copy links the sources again on the same connection.
+        mMgr.LinkServers();
     }
 
     [Fact]

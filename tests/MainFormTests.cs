@@ -42,6 +42,8 @@ public class MainFormTests : StandInTest
         {
             if (serverName != null)
                 key.SetValue("ServerName", serverName);
+            else
+                key.DeleteValue("ServerName");
             key.Close();
         }
     }

@@ -93,6 +93,7 @@ namespace MultiBase.Database.DSqlServer
             OleDbDataReader rdr = cmd.ExecuteReader();
             while (rdr.Read())
                 databases.Add(rdr.GetString(0));
+            connection.Close();
             return databases;
         }
     }

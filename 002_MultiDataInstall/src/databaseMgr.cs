@@ -47,8 +47,12 @@ namespace MultiDataInstall
             /// <param name="password">Password</param>
             public void Connect(bool ntSecurity, string serverName, string userName, string password)
             {
+                OleDbConnection previous = mConnection;
                 mConnection = DSqlServer.GetConnect(ntSecurity,
                             serverName, userName, password);
+                // The connection replaced is closed, so connecting again leaves none open.
+                if (previous != null)
+                    previous.Close();
                 mSqlServer = serverName;
             }
             /// <summary>
@@ -61,8 +65,11 @@ namespace MultiDataInstall
             /// <param name="password">Password</param>
             public void Connect(bool ntSecurity, string serverName, string databaseName, string userName, string password)
             {
+                OleDbConnection previous = mConnection;
                 mConnection = DSqlServer.GetConnect(ntSecurity,
                             serverName, databaseName, userName, password);
+                if (previous != null)
+                    previous.Close();
                 mDatabase = databaseName;
             }
             /// <summary>
@@ -269,7 +276,9 @@ namespace MultiDataInstall
                 #region Connect, Prepare
                 // Make connection
                 Log("Connect to Sql Server " + mServerName);
-                mCopyDatabase = new SqlDatabase();
+                // Kept from copy to copy, so that connecting closes the previous copy's connection.
+                if (mCopyDatabase == null)
+                    mCopyDatabase = new SqlDatabase();
                 mCopyDatabase.Connect(mNtSecurity,
                     mServerName, mDatabaseName, mUserName, mPassword);
                 Log(string.Format("Connected to {0}@{1}", mDatabaseName, mServerName));
@@ -348,7 +357,7 @@ namespace MultiDataInstall
                 mException = ex;
                 if (ex.InnerException != null)
                 {
-                    if (ex.InnerException.GetType() == Type.GetType("ThreadAbortException"))
+                    if (ex.InnerException.GetType() == typeof(System.Threading.ThreadAbortException))
                     {
                         throw;
                     }
@@ -530,6 +539,7 @@ namespace MultiDataInstall
 
                     }
                 }
+                rdr.Close();
             }
             catch (Exception ex)
             {
@@ -580,6 +590,7 @@ namespace MultiDataInstall
                         }
                     }
                 }
+                rdr.Close();
             }
             catch (Exception ex)
             {
@@ -863,6 +874,7 @@ namespace MultiDataInstall
                     props += string.Format("{0} = {1}\r\n", tIdent, tValue);
                     multiProFound = true;
                 }
+                rdr.Close();
             }
             catch
             {
@@ -926,14 +938,14 @@ namespace MultiDataInstall
                     }
                     else
                     {
-                        // For an 8-character name such as "CHASSIXY", the region is the last two
-                        // characters. Names shorter than 8 characters make Substring throw.
-                        if (name.Length == 8)
+                        // For a 7- or 8-character name such as "CHASSIXY", the region is what
+                        // follows "CHASSI".
+                        if (name.Length <= 8)
                         {
                             MultiDb db2 = new MultiDb();
                             db2.mDbType = MultiDb.DbType.Vehicle;
                             db2.mPath = s;
-                            db2.mRegion = name.Substring(6, 2);
+                            db2.mRegion = name.Substring(6);
                             db2.mLink = "Import_Vehicle_" + db2.mRegion;
                             mMultiDbList.Add(db2);
                         }
@@ -1050,6 +1062,7 @@ namespace MultiDataInstall
                 string stmt = string.Format("CREATE DATABASE [{0}]", databaseName.Replace("]", "]]"));
                 OleDbCommand cmd = new OleDbCommand(stmt, tSqlDb.connection);
                 cmd.ExecuteNonQuery();
+                tSqlDb.connection.Close();
 
             }
             catch (Exception ex)
