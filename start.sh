@@ -3,7 +3,7 @@
 # no display). The SQL Server stand-in (stubs/) keeps its servers in $SQLSERVER_STANDIN_DIR.
 set -e
 cd "$(dirname "$0")"
-dotnet build 002_MultiDataInstall -v q -nologo
+dotnet build MultiDataInstall -v q -nologo
 if [ -z "$SQLSERVER_STANDIN_DIR" ]; then
     export SQLSERVER_STANDIN_DIR="$HOME/.sqlserver-standin"
     mkdir -p "$SQLSERVER_STANDIN_DIR/localhost"
@@ -11,6 +11,6 @@ fi
 # The product's installer creates this key on Windows; the program refuses to start without it.
 csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Ixrano\MultiDataInstall").Close();' >/dev/null
 export MONO_IOMAP=all
-cd 002_MultiDataInstall/bin/Debug/net48
+cd MultiDataInstall/bin/Debug/net48
 if [ -n "$DISPLAY" ]; then exec mono MultiDataInstall.exe; fi
 exec xvfb-run -a -s "-screen 0 1024x768x24" mono MultiDataInstall.exe
