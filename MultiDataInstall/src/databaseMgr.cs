@@ -517,7 +517,7 @@ namespace MultiDataInstall
             try
             {
                 OleDbCommand cc = new OleDbCommand(sql, mCopyDatabase.connection);
-                cc.Parameters.AddWithValue("table_server", (object)db.mLink ?? string.Empty);
+                cc.Parameters.AddWithValue("table_server", db.mLink ?? string.Empty);
                 OleDbDataReader rdr = cc.ExecuteReader();
 
                 while (rdr.Read())
@@ -561,7 +561,7 @@ namespace MultiDataInstall
             try
             {
                 OleDbCommand cc = new OleDbCommand(sql, mCopyDatabase.connection);
-                cc.Parameters.AddWithValue("table_server", (object)db.mLink ?? string.Empty);
+                cc.Parameters.AddWithValue("table_server", db.mLink ?? string.Empty);
                 OleDbDataReader rdr = cc.ExecuteReader();
 
                 while (rdr.Read())
@@ -839,7 +839,7 @@ namespace MultiDataInstall
             // Check that it exists
             string stmt = "select * from master..sysdatabases where name = ?";
             OleDbCommand cmd = new OleDbCommand(stmt, mUserDatabase.connection);
-            cmd.Parameters.AddWithValue("name", (object)databaseName ?? string.Empty);
+            cmd.Parameters.AddWithValue("name", databaseName ?? string.Empty);
             // A missing row gives null. The exact comparison also rejects a name that differs only
             // in case.
             string tstValue = (string)cmd.ExecuteScalar();
@@ -1002,14 +1002,14 @@ namespace MultiDataInstall
                 // Register link
                 stmt = "sp_addlinkedserver @server = ?, @provider = 'Microsoft.Jet.OLEDB.4.0', @srvproduct = 'OLE DB Provider for Jet',@datasrc = ?";
                 OleDbCommand cmd = new OleDbCommand(stmt, mUserDatabase.connection);
-                cmd.Parameters.AddWithValue("server", (object)linkName ?? string.Empty);
-                cmd.Parameters.AddWithValue("datasrc", (object)dbPath ?? string.Empty);
+                cmd.Parameters.AddWithValue("server", linkName ?? string.Empty);
+                cmd.Parameters.AddWithValue("datasrc", dbPath ?? string.Empty);
                 cmd.ExecuteNonQuery();
 
                 // Register login
                 stmt = "sp_addlinkedsrvlogin @rmtsrvname = ?, @rmtuser = 'admin'";
                 cmd = new OleDbCommand(stmt, mUserDatabase.connection);
-                cmd.Parameters.AddWithValue("rmtsrvname", (object)linkName ?? string.Empty);
+                cmd.Parameters.AddWithValue("rmtsrvname", linkName ?? string.Empty);
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1039,7 +1039,7 @@ namespace MultiDataInstall
                 Log("Unlink " + linkName);
                 string stmt = "sp_dropserver ?, 'droplogins'";
                 OleDbCommand cmd = new OleDbCommand(stmt, mUserDatabase.connection);
-                cmd.Parameters.AddWithValue("server", (object)linkName ?? string.Empty);
+                cmd.Parameters.AddWithValue("server", linkName ?? string.Empty);
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
