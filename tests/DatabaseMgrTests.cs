@@ -40,7 +40,7 @@ public class DatabaseMgrTests : StandInTest
 
         // A database without Multi_ProParameter is not a Multi database.
         mMgr.GetMultiProProp();
-        Assert.False(mMgr.mIsMultiDdatabase);
+        Assert.False(mMgr.mIsMultiDatabase);
         Assert.Equal(string.Empty, mMgr.mMultiProperties);
     }
 
@@ -115,7 +115,7 @@ public class DatabaseMgrTests : StandInTest
 
         mMgr.SelectDatabase("Multi_Copy");
         mMgr.GetMultiProProp();
-        Assert.True(mMgr.mIsMultiDdatabase);
+        Assert.True(mMgr.mIsMultiDatabase);
         Assert.Equal("Version = 5.1\r\nMarket = EU\r\n", mMgr.mMultiProperties);
         // The next copy links the sources again on the same connection.
         mMgr.LinkServers();

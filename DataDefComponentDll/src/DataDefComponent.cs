@@ -83,7 +83,7 @@ public class DataDefComponent : IDataDefComponent {
 		if( nodes.Count > 0 ) {
 			// The order attribute numbers the commands of every app, so the array holds them all.
 			string allXp = string.Format("dbObject[contains(@apps,'{0}') and @name='{1}']/sqlCommand",appID, tableName);
-			string[] drops = new string[root.SelectNodes(allXp).Count];
+			string[] cmds = new string[root.SelectNodes(allXp).Count];
 			int idx = 0;
 			// Place all the statements in the array.
 			foreach( XmlNode n in nodes ) {
@@ -96,18 +96,18 @@ public class DataDefComponent : IDataDefComponent {
 					// The order attribute is 1-based: order="1" lands in slot 0. A value of zero,
 					// a value above the command count of all apps, or a non-number throws here.
 					int pos = int.Parse(order);
-					drops[pos-1] = n.InnerText.Replace("\t","");
+					cmds[pos-1] = n.InnerText.Replace("\t","");
 				} else {
 					// Unordered commands fill, in document order, the slots that no order attribute
 					// claims. Any slot left unfilled stays null and adds nothing when concatenated.
 					while( root.SelectSingleNode(string.Format("{0}[@order={1}]", allXp, idx+1)) != null ) idx++;
-					drops[idx++] = n.InnerText.Replace("\t","");
+					cmds[idx++] = n.InnerText.Replace("\t","");
 				}
 			}
 
 			// Output order is table definition, then commands, indexes, info text and columns,
 			// with only tabs removed and no separator added.
-			foreach( string s in drops ) {
+			foreach( string s in cmds ) {
 				defs += s;
 			}
 		}

@@ -219,7 +219,7 @@ namespace MultiDataInstall
         private SqlDatabase mUserDatabase = new SqlDatabase();
         private SqlDatabase mCopyDatabase;
         public ArrayList mDatabaseList = null; // of string
-        public bool mIsMultiDdatabase = false;
+        public bool mIsMultiDatabase = false;
         public ArrayList mMultiDbList = new ArrayList(); // of MultiDb
         public string mMultiProperties = string.Empty;
         public static bool mSuccess;
@@ -483,7 +483,7 @@ namespace MultiDataInstall
             #endregion
             #region  Views
 
-            ArrayList ColList = new ArrayList();
+            ArrayList ViewList = new ArrayList();
 
             tableNames = mDDC.getTableNames(mAppId, "Catalog");
 
@@ -491,9 +491,9 @@ namespace MultiDataInstall
             {
                 string[] viewDefArr = mDDC.getViewDefs(mAppId, tableName);                
                 foreach (string viewDef in viewDefArr)
-                    ColList.Add(new MultiView(tableName, viewDef));
+                    ViewList.Add(new MultiView(tableName, viewDef));
             }
-            db.mViewList = ColList;
+            db.mViewList = ViewList;
 
             #endregion
         }
@@ -522,8 +522,8 @@ namespace MultiDataInstall
 
                 while (rdr.Read())
                 {
-                    string name = rdr.GetString(3);
-                    if (name == "TABLE")
+                    string tableType = rdr.GetString(3);
+                    if (tableType == "TABLE")
                     {
                         string tableName = rdr.GetString(2);
                         // These tables are found by name prefix at run time, so every table in the
@@ -566,8 +566,8 @@ namespace MultiDataInstall
 
                 while (rdr.Read())
                 {
-                    string name = rdr.GetString(3);
-                    if (name == "TABLE")
+                    string tableType = rdr.GetString(3);
+                    if (tableType == "TABLE")
                     {
                         string tableName = rdr.GetString(2);
                         foreach (string tb in tableList)
@@ -881,7 +881,7 @@ namespace MultiDataInstall
             }
 
             mMultiProperties = props;
-            mIsMultiDdatabase = multiProFound;
+            mIsMultiDatabase = multiProFound;
         }
         /// <summary>
         /// Add a linked database, to be copied into
